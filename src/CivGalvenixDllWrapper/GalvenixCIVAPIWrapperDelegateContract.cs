@@ -27,8 +27,26 @@ namespace HSPIVCIVGalvenix
         verbose
     };
 
-    public abstract class GalvenixCIVAPIWrapperDelegateContract : PIVAPIWrapper
+    public abstract class GalvenixCIVAPIWrapperDelegateContract : PIVAPIWrapper, GalvenixCIVAPIWrapper
     {
+        public PIVAPIReturnCode ChangeAuthenticator(uint hCardHandle, byte[] pAuthenticators, uint authLength, byte[] newPinData, uint newPinDataLength)
+            => OnPIVChangeAuthenticator(hCardHandle, pAuthenticators, authLength, newPinData, newPinDataLength);
+
+        public PIVAPIReturnCode UnblockAuthenticator(uint hCardHandle, PIVPinType pinReference, byte[] pAuthenticators, uint authLength, byte[] newPinData, uint newPinDataLength)
+            => OnPIVUnblockAuthenticator(hCardHandle, pinReference, pAuthenticators, authLength, newPinData, newPinDataLength);
+
+        public PIVAPIReturnCode MoveContainer(uint hCardHandle, CIVKeyType keyReferenceSource, CIVKeyType keyReferenceTarget, bool moveAssociatedCertificate)
+            => OnPIVMoveContainer(hCardHandle, keyReferenceSource, keyReferenceTarget, moveAssociatedCertificate);
+
+        public PIVAPIReturnCode KeyZeroization(uint hCardHandle, CIVKeyType keyReference)
+            => OnPIVKeyZeroization(hCardHandle, keyReference);
+
+        public PIVAPIReturnCode SendApdu(uint hCardHandle, byte[] pCommandAPDU, uint commandAPDULength, ref byte[] pData, ref uint pDataLength, bool useSM = false)
+            => OnPIVSendApdu(hCardHandle, pCommandAPDU, commandAPDULength, ref pData, ref pDataLength, useSM);
+
+        public PIVAPIReturnCode InitializeLogger(GalvenixLoggingSeverity severity, string logPath)
+            => OnPIVInitializeLogger(severity, logPath);
+
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         protected internal delegate PIVAPIReturnCode pivChangeAuthenticatorPtr(
                                                                      uint hCardHandle, byte[] pAuthenticators, uint authLength,

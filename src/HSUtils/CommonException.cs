@@ -1,0 +1,11 @@
+using System;
+
+namespace HSUtils
+{
+    public class CommonException : Exception
+    {
+        public CommonException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}
