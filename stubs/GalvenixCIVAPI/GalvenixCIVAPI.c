@@ -36,23 +36,16 @@ static card_t cards[MAX_CARDS];
 static FILE *logFile;
 static int logSeverity;
 
-/* Slot order: 9A, 9C, 9D, 9E, then 82 to 95. */
-static const int keyRefs[SLOTS] = { 0x9A, 0x9C, 0x9D, 0x9E };
-/* Certificate object tags 5FC1xx, in the same order. */
-static const int certTags[SLOTS] = { 0x05, 0x0A, 0x0B, 0x01 };
+/* Slot order: 9A, 9C, 9D, 9E, then the retired keys 82 to 95. */
+static const int keyRefs[4] = { 0x9A, 0x9C, 0x9D, 0x9E };
+/* Certificate object tags 5FC1xx, in the same order; the retired keys' run from 0D. */
+static const int certTags[4] = { 0x05, 0x0A, 0x0B, 0x01 };
 
-static int slot_of_key(int keyRef)
+/* The slot of a key reference or certificate tag: named holds the first four, the rest run from firstRetired. */
+static int slot_of(const int named[4], int firstRetired, int value)
 {
     for (int i = 0; i < SLOTS; i++)
-        if ((i < 4 ? keyRefs[i] : 0x82 + i - 4) == keyRef)
-            return i;
-    return -1;
-}
-
-static int slot_of_tag(int tag)
-{
-    for (int i = 0; i < SLOTS; i++)
-        if ((i < 4 ? certTags[i] : 0x0D + i - 4) == tag)
+        if ((i < 4 ? named[i] : firstRetired + i - 4) == value)
             return i;
     return -1;
 }
@@ -179,7 +172,7 @@ int pivUnblockAuthenticator(uint32_t hCard, int pinRef, const uint8_t *auth, uin
 int pivMoveContainer(uint32_t hCard, int srcKeyRef, int dstKeyRef, int moveCertificate)
 {
     card_t *card = card_of(hCard);
-    int rc = RC_INVALID_HANDLE, src = slot_of_key(srcKeyRef), dst = slot_of_key(dstKeyRef);
+    int rc = RC_INVALID_HANDLE, src = slot_of(keyRefs, 0x82, srcKeyRef), dst = slot_of(keyRefs, 0x82, dstKeyRef);
     if (card) {
         rc = RC_OK;
         if (src < 0 || dst < 0)
@@ -201,7 +194,7 @@ int pivMoveContainer(uint32_t hCard, int srcKeyRef, int dstKeyRef, int moveCerti
 int pivKeyZeroization(uint32_t hCard, int keyRef)
 {
     card_t *card = card_of(hCard);
-    int rc = RC_INVALID_HANDLE, slot = slot_of_key(keyRef);
+    int rc = RC_INVALID_HANDLE, slot = slot_of(keyRefs, 0x82, keyRef);
     if (card) {
         rc = slot < 0 ? RC_INVALID_KEYREF : card->slots[slot].hasKey ? RC_OK : RC_NOT_FOUND;
         if (rc == RC_OK)
@@ -228,16 +221,17 @@ static uint32_t answer_apdu(card_t *card, const uint8_t *cmd, uint32_t cmdLen, u
     }
     if (cmd[1] == 0xCB && cmd[2] == 0x3F && cmd[3] == 0xFF) {
         int slot = dataLen == 5 && data[0] == 0x5C && data[1] == 0x03 && data[2] == 0x5F && data[3] == 0xC1
-                 ? slot_of_tag(data[4]) : -1;
+                 ? slot_of(certTags, 0x0D, data[4]) : -1;
         if (slot < 0 || card->slots[slot].cert[0] == '\0') {
             out[0] = 0x6A, out[1] = 0x82;
             return 2;
         }
         const char *cert = card->slots[slot].cert;
+        size_t certLen = strlen(cert);
         out[n++] = 0x53;
-        out[n++] = (uint8_t)strlen(cert);
-        memcpy(out + n, cert, strlen(cert));
-        n += strlen(cert);
+        out[n++] = (uint8_t)certLen;
+        memcpy(out + n, cert, certLen);
+        n += certLen;
         out[n++] = 0x90, out[n++] = 0x00;
         return n;
     }
@@ -249,16 +243,18 @@ int pivSendApdu(uint32_t hCard, const uint8_t *cmd, uint32_t cmdLen, uint8_t *re
 {
     card_t *card = card_of(hCard);
     int rc = RC_INVALID_HANDLE;
+    if (!cmd)
+        cmdLen = 0;
     if (card) {
         uint8_t out[32];
-        uint32_t n = answer_apdu(card, cmd, cmd ? cmdLen : 0, out);
+        uint32_t n = answer_apdu(card, cmd, cmdLen, out);
         rc = !resp || !respLen || *respLen < n ? RC_BUFFER_TOO_SMALL : RC_OK;
         if (rc == RC_OK)
             memcpy(resp, out, n);
         if (respLen)
             *respLen = n;
     }
-    return log_call("pivSendApdu", hCard, rc, cmd, cmd ? cmdLen : 0, useSM);
+    return log_call("pivSendApdu", hCard, rc, cmd, cmdLen, useSM);
 }
 
 int pivInitializeLogger(int severity, const char *logPath)
