@@ -17,12 +17,12 @@ namespace HSPIVCIVGalvenix
         protected override PIVAPIReturnCode OnMapDLLMethods()
         {
             CommonReturnCode resultCode = CommonReturnCode.CRET_APIWRAPPER_RESULT_SUCCESS;
-            PIVAPIReturnCode retCode = (PIVAPIReturnCode)resultCode;
+            PIVAPIReturnCode retCode = PIVAPIReturnCode.RET_SUCCESS;
 
             try
             {
                 retCode = base.OnMapDLLMethods();
-                if (retCode == (PIVAPIReturnCode)resultCode)
+                if (retCode == PIVAPIReturnCode.RET_SUCCESS)
                 {
                     resultCode = Utilities.mapDLLFuncPtrToDelegate<pivChangeAuthenticatorPtr>(_hModule, GalvenixCIVAPIProcResources.DLLEXPORT_PIVCHANGEAUTHENTICATOR, ref _pivChangeAuthenticatorDelegate);
                     if (resultCode != CommonReturnCode.CRET_APIWRAPPER_RESULT_SUCCESS)
