@@ -26,7 +26,7 @@ namespace HSPIVCIVGalvenix
                 {
                     resultCode = Utilities.mapDLLFuncPtrToDelegate<pivChangeAuthenticatorPtr>(_hModule, GalvenixCIVAPIProcResources.DLLEXPORT_PIVCHANGEAUTHENTICATOR, ref _pivChangeAuthenticatorDelegate);
                     if (resultCode != CommonReturnCode.CRET_APIWRAPPER_RESULT_SUCCESS)
-                        throw new PIVAPIException(string.Format(GalvenixCIVAPIProcResources.FAILEDTOMAPDELEGATE, GalvenixCIVAPIProcResources.DLLEXPORT_PIVCHANGEAUTHENTICATOR) + " Commonm Error Code: " + resultCode.ToStringValue(), PIVAPIReturnCode.RET_WRAPPER_INVALID_LIBRARY);
+                        throw new PIVAPIException(string.Format(GalvenixCIVAPIProcResources.FAILEDTOMAPDELEGATE, GalvenixCIVAPIProcResources.DLLEXPORT_PIVCHANGEAUTHENTICATOR) + " Common Error Code: " + resultCode.ToStringValue(), PIVAPIReturnCode.RET_WRAPPER_INVALID_LIBRARY);
                     resultCode = Utilities.mapDLLFuncPtrToDelegate<pivUnblockAuthenticatorPtr>(_hModule, GalvenixCIVAPIProcResources.DLLEXPORT_PIVUNBLOCKAUTHENTICATOR, ref _pivUnblockAuthenticatorDelegate);
                     if (resultCode != CommonReturnCode.CRET_APIWRAPPER_RESULT_SUCCESS)
                         throw new PIVAPIException(string.Format(GalvenixCIVAPIProcResources.FAILEDTOMAPDELEGATE, GalvenixCIVAPIProcResources.DLLEXPORT_PIVUNBLOCKAUTHENTICATOR) + " Common Error Code: " + resultCode.ToStringValue(), PIVAPIReturnCode.RET_WRAPPER_INVALID_LIBRARY);
